@@ -54,8 +54,8 @@ public sealed class SiiParseException : SiiException
     /// <param name="message">Plain parse error, without source position.</param>
     /// <param name="sourceName">Optional source name.</param>
     /// <param name="offset">Syntax error offset.</param>
-    /// <param name="line">Zero-based diagnostic line number.</param>
-    /// <param name="column">Zero-based diagnostic column number.</param>
+    /// <param name="line">One-based diagnostic line number.</param>
+    /// <param name="column">One-based diagnostic column number.</param>
     public SiiParseException(string message, string? sourceName, int offset, int line, int column)
         : base(SiiErrorCode.ParseError, BuildMessage(message, sourceName, line, column))
     {
@@ -71,10 +71,10 @@ public sealed class SiiParseException : SiiException
     /// <summary>Gets the zero-based UTF-16 code-unit offset.</summary>
     public int Offset { get; }
 
-    /// <summary>Gets the zero-based diagnostic line number.</summary>
+    /// <summary>Gets the one-based diagnostic line number.</summary>
     public int Line { get; }
 
-    /// <summary>Gets the zero-based diagnostic column number.</summary>
+    /// <summary>Gets the one-based diagnostic column number.</summary>
     public int Column { get; }
 
     /// <summary>
@@ -84,8 +84,8 @@ public sealed class SiiParseException : SiiException
     {
         if (sourceName is not null)
         {
-            // Line and column are shown zero-based as passed, so an error on the first character
-            // of 'game.sii' reads "line 0, column 0".
+            // Line and column are shown one-based as passed, so an error on the first character
+            // of 'game.sii' reads "line 1, column 1".
             return $"SII parse error in '{sourceName}' at line {line}, column {column}: {message}";
         }
 

@@ -6,7 +6,7 @@ namespace VtcFleetSync.Sii.Blueprints;
 /// <summary>
 /// JSON-serializable node for a parsed SiiNunit value.
 /// </summary>
-public abstract class SiiValueDto
+public abstract partial class SiiValueDto
 {
 }
 
@@ -629,7 +629,7 @@ internal static class SiiPayloadCloner
 
     public static List<SiiAttributeDto> CloneAttributes(
         IEnumerable<SiiAttributeDto> attributes,
-        IReadOnlyDictionary<string, string>? idMap)
+        IReadOnlyDictionary<string, string>? idMap = null)
     {
         return attributes
             .Select(attribute => new SiiAttributeDto

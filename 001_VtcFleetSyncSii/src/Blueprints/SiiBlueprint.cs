@@ -17,16 +17,7 @@ namespace VtcFleetSync.Sii.Blueprints;
 [JsonDerivedType(typeof(SiiVectorValueDto), "vector")]
 [JsonDerivedType(typeof(SiiObjectValueDto), "object")]
 [JsonDerivedType(typeof(SiiSequenceValueDto), "sequence")]
-public abstract class SiiValueDto
+public abstract partial class SiiValueDto
 {
     protected SiiValueDto() { }
 }
-
-public sealed class SiiStringValueDto : SiiValueDto { public string Value { get; set; } = string.Empty; }
-public sealed class SiiIntegerValueDto : SiiValueDto { public long Value { get; set; } }
-public sealed class SiiFloatValueDto : SiiValueDto { public double Value { get; set; } }
-/// <summary>
-/// Raw keeps the exact '&amp;' text; Value is filled only when the handle could be read as float
-/// bits, and null otherwise.
-/// </summary>
-public sealed class SiiHexValueDto : SiiValueDto { public string Raw { get; set; } = string.Empty; public double? Value { get; set; } }

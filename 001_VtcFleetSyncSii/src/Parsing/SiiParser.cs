@@ -223,7 +223,7 @@ public sealed class SiiParser
                 var bits = uint.Parse(raw.AsSpan(1), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
                 asFloat = BitConverter.Int32BitsToSingle(unchecked((int)bits));
             }
-            return new SiiScalarValue(span, SiiScalarKind.HexHandle, raw, null, null, asFloat, null);
+            return new SiiScalarValue(span, SiiScalarKind.Hex, raw, null, null, asFloat, null);
         }
 
         if (string.Equals(raw, "true", StringComparison.Ordinal) ||
@@ -256,7 +256,7 @@ public sealed class SiiParser
         }
 
         // ETS2 identifiers can contain '.'. Preserve them without guessing a semantic type.
-        return new SiiScalarValue(span, SiiScalarKind.Identifier, raw, raw, null, null, null);
+        return new SiiScalarValue(span, SiiScalarKind.Token, raw, raw, null, null, null);
     }
 
     private String ExpectIdentifier(string message)

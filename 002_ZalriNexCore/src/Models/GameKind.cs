@@ -5,6 +5,6 @@ namespace ZalriNex.Core.Models;
 /// </summary>
 public enum GameKind
 {
-    ETS2,
-    ATS
+    Ets2,
+    Ats
 }
