@@ -55,6 +55,7 @@ internal static class Savegames
         }
         vehicle : _nameless.1.0000.0200 {
          odometer: 5000.5
+         fuel_relative: 0.5
          accessories: 3
          accessories[0]: _nameless.1.0000.0201
          accessories[1]: _nameless.1.0000.0202

@@ -122,6 +122,7 @@ public sealed class Ets2SavegameServiceTests : IDisposable
         var document = SiiParser.Parse(Encoding.UTF8.GetString(written));
         var vehicle = document.GetUnit(Savegames.SecondTruck)!;
         Assert.Equal(5000.5, ((SiiScalarValue)vehicle.FindAttribute("odometer")!.Value).NumberValue);
+        Assert.Equal(0.5, ((SiiScalarValue)vehicle.FindAttribute("fuel_relative")!.Value).NumberValue);
         Assert.Null(vehicle.FindAttribute("license_plate"));
         var chassis = document.GetUnit(vehicle.GetReference("accessories[0]")!)!;
         Assert.Equal("/def/vehicle/truck/volvo.fh16/chassis/4x2.sii", chassis.GetString("data_path"));
