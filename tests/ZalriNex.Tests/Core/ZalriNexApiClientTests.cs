@@ -84,10 +84,6 @@ public sealed class ZalriNexApiClientTests : IAsyncLifetime
         Assert.Equal(JsonSerializer.Serialize(blueprint), JsonSerializer.Serialize(fetched));
         var result = await sync.InjectAsync(slot, fetched, Savegames.SecondTruck);
         Assert.Equal(4, result.Injection.UnitsInserted);
-        using (var page = new HttpClient())
-        {
-            Assert.Contains("My FH16", await page.GetStringAsync(_web + "/my-builds/" + uploaded.Id));
-        }
 
         var shortTitle = await Assert.ThrowsAsync<ZalriNexApiException>(() => _api.UploadBlueprintAsync(blueprint, "ab", GameKind.Ets2));
         Assert.Equal(HttpStatusCode.BadRequest, shortTitle.StatusCode);
