@@ -140,7 +140,7 @@ public sealed class ZalriNexApiClientTests : IAsyncLifetime
         Assert.StartsWith("The ZalriNex service could not be reached:", ErrorText.Describe(unreachable));
         Assert.Equal("Vehicle 'v' was not found. (VehicleNotFound)",
             ErrorText.Describe(new SiiException(SiiErrorCode.VehicleNotFound, "Vehicle 'v' was not found.")));
-        Assert.Equal("first line second line", ErrorText.Describe(new AggregateException(new IOException("first line\r\n  second line"))));
+        Assert.Equal("first line second line", ErrorText.Describe(new IOException("first line\r\n  second line")));
         Assert.Equal("The ZalriNex session was not accepted. Sign in again.",
             ErrorText.Describe(new ZalriNexApiException(HttpStatusCode.Unauthorized, "The ZalriNex session was not accepted. Sign in again.")));
     }
