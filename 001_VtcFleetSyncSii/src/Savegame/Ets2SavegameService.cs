@@ -70,9 +70,7 @@ public sealed class Ets2SavegameService
 
         var manifest = new VehicleManifestDto
         {
-            DeclaredAccessoryCount = (vehicle.FindAttribute("accessories")?.Value as SiiScalarValue)?.IntegerValue is { } declared
-                ? (int)declared
-                : null,
+            DeclaredAccessoryCount = AccessoryCount(vehicle),
         };
         var warnings = new List<BlueprintWarningDto>();
         var referenced = new List<SiiUnitDto>();
@@ -125,7 +123,7 @@ public sealed class Ets2SavegameService
             Source = new BlueprintSourceDto
             {
                 SavegameFileName = Path.GetFileName(loaded.FullPath),
-                SavegameSha256 = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(loaded.Text))).ToLowerInvariant(),
+                SavegameSha256 = Sha256(Encoding.UTF8.GetBytes(loaded.Text)),
                 SourceVehicleId = vehicle.Id,
             },
             Vehicle = SiiPayloadMapper.ToDto(vehicle),
@@ -184,7 +182,7 @@ public sealed class Ets2SavegameService
             SourceWasEncrypted = loaded.WasEncrypted,
             SourceWasBinary = loaded.WasBinary,
             BackupPath = backupPath,
-            ResultingSha256 = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(),
+            ResultingSha256 = Sha256(bytes),
             UnitsReplaced = plan.UnitsReplaced,
             UnitsInserted = plan.UnitsInserted,
             UnitIdMap = plan.UnitIdMap,
@@ -193,6 +191,11 @@ public sealed class Ets2SavegameService
     }
 
     private static SiiUnit? FindPlayer(SiiDocument document) => document.GetUnits("player").FirstOrDefault();
+
+    private static int? AccessoryCount(SiiUnit vehicle) =>
+        (vehicle.FindAttribute("accessories")?.Value as SiiScalarValue)?.IntegerValue is { } count ? (int)count : null;
+
+    private static string Sha256(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 
     private static List<VehicleCandidate> ListVehicles(SiiDocument document)
     {
@@ -210,9 +213,7 @@ public sealed class Ets2SavegameService
                 UnitId = vehicle.Id,
                 IsOwned = owned.Contains(vehicle.Id),
                 IsPlayerTruck = string.Equals(vehicle.Id, playerTruck, StringComparison.Ordinal),
-                AccessoryCount = (vehicle.FindAttribute("accessories")?.Value as SiiScalarValue)?.IntegerValue is { } count
-                    ? (int)count
-                    : null,
+                AccessoryCount = AccessoryCount(vehicle),
                 Odometer = vehicle.FindAttribute("odometer")?.Value is SiiScalarValue odometer && odometer.TryGetNumericValue(out var km)
                     ? km
                     : null,
