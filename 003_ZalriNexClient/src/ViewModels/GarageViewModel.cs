@@ -531,7 +531,7 @@ public sealed class GarageViewModel : ObservableObject
         }
         // Writes the field directly, bypassing UploadTitle, so an automatic title does not clear
         // the auto flag.
-        if (SetProperty(ref _uploadTitle, title))
+        if (SetProperty(ref _uploadTitle, title, nameof(UploadTitle)))
         {
             UploadCommand.RaiseCanExecuteChanged();
         }

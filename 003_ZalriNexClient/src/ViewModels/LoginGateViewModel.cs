@@ -150,6 +150,7 @@ public sealed class LoginGateViewModel : ObservableObject, IDisposable
         ManualToken = string.Empty;
         ErrorMessage = string.Empty;
         StatusMessage = string.Empty;
+        OnPropertyChanged(nameof(ClientAuthUrl));
     }
 
     public void Dispose()

@@ -119,6 +119,7 @@ public sealed class MainViewModel : ObservableObject
         // caught here.
         _settingsViewModel.PathsChanged += async (_, _) =>
         {
+            OnPropertyChanged(nameof(ApiHost));
             // Without a signed-in account there is nothing to rescan; the rescan happens on
             // sign-in through OnAuthenticationChanged instead.
             if (!_account.IsAuthenticated)

@@ -296,10 +296,10 @@ public sealed class SettingsViewModel : ObservableObject
 
         // Windows integration runs only after the file has been written; a failure here changes
         // the message but the save still counts.
+        StatusMessage = "Settings saved.";
         ApplyWindowsIntegration(settings);
 
         IsDirty = false;
-        StatusMessage = "Settings saved.";
         _log.Info("Settings updated.");
         PathsChanged?.Invoke(this, EventArgs.Empty);
         // Fire-and-forget so the new API address is used without blocking the UI thread.
