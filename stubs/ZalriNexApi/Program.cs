@@ -78,7 +78,7 @@ public static class ZalriNexStub
         app.MapGet("/my-builds/{id}", (string id) =>
             blueprints.TryGetValue(id, out var stored)
                 ? Results.Content(
-                    $"<!DOCTYPE html><html><body><h1>{System.Net.WebUtility.HtmlEncode(stored.Title)}</h1><p>{System.Net.WebUtility.HtmlEncode(stored.Game)} build {id}, stored by the ZalriNex stand-in.</p></body></html>",
+                    $"<!DOCTYPE html><html><body><h1>{System.Net.WebUtility.HtmlEncode(stored.Title)}</h1><p>{System.Net.WebUtility.HtmlEncode(stored.Game)} build {id}, stored by the ZalriNex stand-in.</p><p><a href=\"zalrinex://sync?id={Uri.EscapeDataString(id)}\">Load into the game</a></p></body></html>",
                     "text/html")
                 : Results.NotFound());
 
