@@ -48,7 +48,7 @@ internal static class Savegames
          data_path: "/def/vehicle/truck/volvo.fh16/engine/d13k540.sii"
         }
         vehicle_paint_job_accessory : _nameless.1.0000.0104 {
-         data_path: "/def/vehicle/truck/volvo.fh16/paint_job/dlc_metallic/default.sii"
+         data_path: "/def/vehicle/truck/volvo.fh16/paint_job/dlc_metallic/dlc_metallic_2.sii"
          base_color: (0.8, 0.1, 0.1)
          flake_color: (&3f800000, 1, 1)
          flip_strength: 0.5

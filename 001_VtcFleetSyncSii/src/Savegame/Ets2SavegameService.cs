@@ -116,6 +116,7 @@ public sealed class Ets2SavegameService
         manifest.DlcHints = manifest.Parts
             .SelectMany(part => (part.DataPath ?? string.Empty).Split('/'))
             .Where(segment => segment.StartsWith("dlc_", StringComparison.OrdinalIgnoreCase))
+            .Select(segment => segment.EndsWith(".sii", StringComparison.OrdinalIgnoreCase) ? segment[..^".sii".Length] : segment)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
         var blueprint = new VehicleBlueprint

@@ -43,7 +43,7 @@ public sealed class Ets2SavegameServiceTests : IDisposable
         Assert.Equal([true, false, false], vehicles.Select(vehicle => vehicle.IsPlayerTruck));
         Assert.Equal([4, 3, 0], vehicles.Select(vehicle => vehicle.AccessoryCount));
         Assert.Equal([120000, 5000.5, null], vehicles.Select(vehicle => vehicle.Odometer));
-        Assert.Equal("/def/vehicle/truck/volvo.fh16/paint_job/dlc_metallic/default.sii", vehicles[0].PaintJobDataPath);
+        Assert.Equal("/def/vehicle/truck/volvo.fh16/paint_job/dlc_metallic/dlc_metallic_2.sii", vehicles[0].PaintJobDataPath);
         Assert.Null(vehicles[2].PaintJobDataPath);
     }
 
@@ -64,12 +64,12 @@ public sealed class Ets2SavegameServiceTests : IDisposable
         Assert.Equal(["accessory", "accessory", "accessory", "paintJob"], manifest.Parts.Select(part => part.Category));
         Assert.Equal(0.25, manifest.Parts[0].Wear);
         Assert.Equal(["base_color", "flake_color"], manifest.Parts[3].PaintValues.Keys);
-        Assert.Equal(["dlc_metallic"], manifest.DlcHints);
+        Assert.Equal(["dlc_metallic", "dlc_metallic_2"], manifest.DlcHints);
         Assert.Empty(blueprint.Warnings);
 
         var details = TruckDetails.FromBlueprint(blueprint);
         Assert.Equal(("Volvo FH16", "D13K540", "4x2", "Globetrotter XL"), (details.Model, details.Engine, details.Chassis, details.Cabin));
-        Assert.Equal(("4", "2 colour layer(s)", "Metallic"), (details.AccessoryLabel, details.PaintLabel, details.DlcLabel));
+        Assert.Equal(("4", "2 colour layer(s)", "Metallic, Metallic 2"), (details.AccessoryLabel, details.PaintLabel, details.DlcLabel));
 
         var json = JsonSerializer.Serialize(blueprint, JsonSerializerOptions.Web);
         Assert.Contains("\"kind\":\"hexFloat\"", json);
