@@ -54,5 +54,8 @@ public enum SiiErrorCode
     WriteFailed,
 
     /// <summary>The new semantic tree could not be re-read and validated after writing.</summary>
-    ValidationFailed
+    ValidationFailed,
+
+    /// <summary>The savegame file could not be read.</summary>
+    ReadFailed
 }

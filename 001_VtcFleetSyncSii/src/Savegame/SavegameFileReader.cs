@@ -52,7 +52,7 @@ internal static class SavegameFileReader
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            throw new SiiException(SiiErrorCode.WriteFailed, $"Could not read savegame '{fullPath}': {ex.Message}", ex);
+            throw new SiiException(SiiErrorCode.ReadFailed, $"Could not read savegame '{fullPath}': {ex.Message}", ex);
         }
 
         // The hash covers the bytes as stored on disk, before any decryption. It therefore
