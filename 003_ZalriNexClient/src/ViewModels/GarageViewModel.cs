@@ -31,6 +31,8 @@ public sealed class GarageViewModel : ObservableObject
     private TruckRow? _selectedTruck;
     private TruckDetails? _selectedTruckDetails;
     private bool _isBusy;
+    private bool _refreshPending;
+    private int _trucksVersion;
     private int _detailsVersion;
     private string _uploadTitle = "ZalriNex Build";
     private bool _uploadTitleIsAuto = true;
@@ -90,8 +92,8 @@ public sealed class GarageViewModel : ObservableObject
             {
                 _log.Warning($"The last selected game could not be saved: {ErrorText.Describe(ex)}");
             }
-            // Fire-and-forget; RefreshAsync returns at once if a scan is already running, so a
-            // game switch during a scan does not rescan.
+            // Fire-and-forget; while the view is busy RefreshAsync is deferred until the busy work
+            // ends, so a game switch during a scan or load still rescans.
             _ = RefreshAsync();
         }
     }
@@ -192,6 +194,11 @@ public sealed class GarageViewModel : ObservableObject
             {
                 RefreshCommand.RaiseCanExecuteChanged();
                 UploadCommand.RaiseCanExecuteChanged();
+                if (!value && _refreshPending)
+                {
+                    _refreshPending = false;
+                    _ = RefreshAsync();
+                }
             }
         }
     }
@@ -230,9 +237,11 @@ public sealed class GarageViewModel : ObservableObject
 
     public async Task RefreshAsync()
     {
-        // Guards against overlapping scans from the command and from the game setter.
+        // Guards against overlapping scans from the command and from the game setter; a refresh
+        // asked for meanwhile runs once IsBusy clears.
         if (IsBusy)
         {
+            _refreshPending = true;
             return;
         }
         IsBusy = true;
@@ -434,9 +443,17 @@ public sealed class GarageViewModel : ObservableObject
 
         IsBusy = true;
         StatusMessage = "Reading savegame...";
+        // A read that finishes after a newer one started drops its rows and leaves the busy flag
+        // to the newer read; one whose save was deselected meanwhile drops its rows as well.
+        int version = unchecked(++_trucksVersion);
+        SaveSlot save = SelectedSave;
         try
         {
-            var candidates = await _sync.ListOwnedVehiclesAsync(SelectedSave).ConfigureAwait(true);
+            var candidates = await _sync.ListOwnedVehiclesAsync(save).ConfigureAwait(true);
+            if (version != _trucksVersion || save != SelectedSave)
+            {
+                return;
+            }
             foreach (var candidate in candidates)
             {
                 Trucks.Add(new TruckRow
@@ -463,7 +480,10 @@ public sealed class GarageViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            if (version == _trucksVersion)
+            {
+                IsBusy = false;
+            }
         }
     }
 
