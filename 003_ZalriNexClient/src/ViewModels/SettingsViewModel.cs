@@ -224,7 +224,11 @@ public sealed class SettingsViewModel : ObservableObject
         LaunchOnWindowsLogin = ReadLoginStartup(settings.LaunchOnWindowsLogin);
         _suppressDirty = false;
         // Cleared after the flag is lowered, so loading always ends clean even if it was dirty
-        // before.
+        // before; the status of the discarded edits goes with it.
+        if (IsDirty)
+        {
+            StatusMessage = string.Empty;
+        }
         IsDirty = false;
     }
 
